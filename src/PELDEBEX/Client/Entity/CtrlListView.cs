@@ -46,7 +46,7 @@ public class CtrlListView : ListView
         // The overload is looked up by its exact (int, int, int) signature. If it is missing, the
         // delegate creation below fails, so the type initializer fails.
         m_EnsureVisibleMethod_ListView = typeof(ListView).GetMethod(
-            name: "EnsureVisible",
+            name: "SetItemState",
             bindingAttr: BindingFlags.Instance | BindingFlags.NonPublic,
             binder: null,
             types: new[] { typeof(int), typeof(int), typeof(int) },

@@ -2,20 +2,17 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 
-using PELDEBEX.ServerCluster.Common;
 using PELDEBEX.Client.Entity;
-using PELDEBEX.Icon;
 using PELDEBEX.Client.Framework.Entity.EntityPanel.Types;
 using PELDEBEX.Client.Framework.Business;
-using PELDEBEX.Client.Framework.Logging;
 using PELDEBEX.Client.Framework.Main.BusinessPanel;
-using PELDEBEX.Common;
 
 namespace PELDEBEX.Client.Entity
 {
-    public class ctrlListViewPanel : UserControl, IListViewParent
+    public class ctrlListViewPanel : UserControl, IListViewParent, ISinglePanel
     {
         #region control
         System.ComponentModel.IContainer components = null;
@@ -61,7 +58,7 @@ namespace PELDEBEX.Client.Entity
 
         private void InitializeComponent()
         {
-            this.CtrlListView = new PELDEBEX.Client.Entity.ctrlListView();
+            this.CtrlListView = new PELDEBEX.Client.Entity.CtrlListView();
             this.SuspendLayout();
             // 
             // CtrlListView
@@ -150,11 +147,11 @@ namespace PELDEBEX.Client.Entity
         #region ISinglePanel Members
 
         protected IMultiPanel m_parentPanel;
-        private ctrlListView m_listView;
+        private CtrlListView m_listView;
         private PanelLocation m_panelLocation;
         private bool m_ifShowDisabled;
 
-        public ctrlListView CtrlListView
+        public CtrlListView CtrlListView
         {
             get { return m_listView; }
             private set { m_listView = value; }
@@ -240,10 +237,10 @@ namespace PELDEBEX.Client.Entity
         /// </summary>
         public void LoadItems(IEntityItem parentEntity, EntityRelationType parentRelation)
         {
-            CtrlListView.loadItems(parentEntity, parentRelation);
+            CtrlListView.LoadItems(parentEntity, parentRelation);
 
-            this.m_panelMenus = this._GetPanelMenus(CtrlListView.ParentEntity, CtrlListView.ParentRelation, CtrlListView.SelectedEntities);
-            this.m_panelContentItems = this._GetPanelContentItems(CtrlListView.ParentEntity, CtrlListView.ParentRelation, CtrlListView.SelectedEntities);
+            this.m_panelMenus = this._GetPanelMenus(CtrlListView.ParentEntity, CtrlListView.ParentRelation, CtrlListView.SelectedEntities.ToArray());
+            this.m_panelContentItems = this._GetPanelContentItems(CtrlListView.ParentEntity, CtrlListView.ParentRelation, CtrlListView.SelectedEntities.ToArray());
             // false passes ifRaiseEvent through to _SetButtons, so a plain reload can refresh
             // buttons without signalling a state change.
             SetButtons(false);
@@ -251,7 +248,7 @@ namespace PELDEBEX.Client.Entity
 
         public void SelectItems(IEntityItem[] entities)
         {
-            CtrlListView.selectItems(entities);
+            CtrlListView.SelectItems(entities, ItemType.None);
         }
 
         public void ClickItem(object itemTag)
@@ -271,16 +268,15 @@ namespace PELDEBEX.Client.Entity
 
         public void RaiseSelectedEntitiesChanged()
         {
-            // Passes true to the list view, which decides what the flag controls. Unlike
-            // LoadItems, this does not recompute menus here.
-            CtrlListView.raiseSelectedEntitiesChanged(true);
+            // Unlike LoadItems, this does not recompute menus here; the list view's event does.
+            CtrlListView.RaiseSelectedEntitiesChanged();
         }
 
         public IEntityItem[] SelectedEntities 
         {            
             get 
             {
-                return CtrlListView.SelectedEntities;            
+                return CtrlListView.SelectedEntities.ToArray();            
             }
         }
 
@@ -290,46 +286,46 @@ namespace PELDEBEX.Client.Entity
         /// Menus and content items are recomputed before subscribers run, so handlers reading
         /// PanelMenus or PanelContentItems get values for the new selection.
         /// </summary>
-        void CtrlListView_SelectedEntitiesChanged(object sender, ISinglePanel panel, IEntityItem[] entities, IEntityItem parentEntity) 
+        void CtrlListView_SelectedEntitiesChanged(object sender, ISinglePanel panel, IList<IEntityItem> entities, IEntityItem parentEntity, ItemType contentType, Item item) 
         {
             MultiEntityEventHandler s = SelectedEntitiesChanged;
-            this.m_panelMenus = this._GetPanelMenus(CtrlListView.ParentEntity, CtrlListView.ParentRelation, CtrlListView.SelectedEntities);
-            this.m_panelContentItems = this._GetPanelContentItems(CtrlListView.ParentEntity, CtrlListView.ParentRelation, CtrlListView.SelectedEntities);
+            this.m_panelMenus = this._GetPanelMenus(CtrlListView.ParentEntity, CtrlListView.ParentRelation, CtrlListView.SelectedEntities.ToArray());
+            this.m_panelContentItems = this._GetPanelContentItems(CtrlListView.ParentEntity, CtrlListView.ParentRelation, CtrlListView.SelectedEntities.ToArray());
             // Forwards the list view's entities and parent entity, but panel and sender are
             // replaced with this.
-            if (s != null) s(this, this, entities, parentEntity);
+            if (s != null) s(this, this, entities, parentEntity, contentType, item);
         }
 
         public event MultiEntityEventHandler OpenEntities;
 
-        void CtrlListView_OpenEntities(object sender, ISinglePanel panel, IEntityItem[] entities, IEntityItem parentEntity)
+        void CtrlListView_OpenEntities(object sender, ISinglePanel panel, IList<IEntityItem> entities, IEntityItem parentEntity, ItemType contentType, Item item)
         {
             MultiEntityEventHandler s = OpenEntities;
-            if (s != null) s(this, this, entities, parentEntity);
+            if (s != null) s(this, this, entities, parentEntity, contentType, item);
         }
 
         public event MultiEntityEventHandler DeleteEntities;
 
-        void CtrlListView_DeleteEntities(object sender, ISinglePanel panel, IEntityItem[] entities, IEntityItem parentEntity)
+        void CtrlListView_DeleteEntities(object sender, ISinglePanel panel, IList<IEntityItem> entities, IEntityItem parentEntity, ItemType contentType, Item item)
         {
             MultiEntityEventHandler s = DeleteEntities;
-            if (s != null) s(this, this,entities, parentEntity);
+            if (s != null) s(this, this,entities, parentEntity, contentType, item);
         }
 
         public event MultiEntityEventHandler PanelReceiveFocus;
 
-        void CtrlListView_PanelReceiveFocus(object sender, ISinglePanel panel, IEntityItem[] entities, IEntityItem parentEntity)
+        void CtrlListView_PanelReceiveFocus(object sender, ISinglePanel panel, IList<IEntityItem> entities, IEntityItem parentEntity, ItemType contentType, Item item)
         {
             MultiEntityEventHandler s = PanelReceiveFocus;
-            if (s != null) s(this, this, entities, parentEntity);
+            if (s != null) s(this, this, entities, parentEntity, contentType, item);
         }
 
         public event MultiEntityEventHandler DoubleClickEntity;
 
-        void CtrlListView_DoubleClickEntity(object sender, ISinglePanel panel, IEntityItem[] entities, IEntityItem parentEntity)
+        void CtrlListView_DoubleClickEntity(object sender, ISinglePanel panel, IList<IEntityItem> entities, IEntityItem parentEntity, ItemType contentType, Item item)
         {
             MultiEntityEventHandler s = DoubleClickEntity;
-            if (s != null) s(this, this, entities, parentEntity);
+            if (s != null) s(this, this, entities, parentEntity, contentType, item);
         }
 
         public event ItemStateEventHandler ItemStateChanged;

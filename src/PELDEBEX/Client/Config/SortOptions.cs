@@ -1,0 +1,10 @@
+namespace PELDEBEX.Client.Config;
+
+public enum SortOptions
+{
+    Name
+}
+
+public enum TextDisplayOptions
+{
+}

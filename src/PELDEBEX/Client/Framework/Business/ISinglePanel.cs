@@ -1,0 +1,5 @@
+namespace PELDEBEX.Client.Framework.Business;
+
+public interface ISinglePanel
+{
+}

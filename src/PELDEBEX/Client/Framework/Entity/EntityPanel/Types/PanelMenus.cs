@@ -1,0 +1,5 @@
+namespace PELDEBEX.Client.Framework.Entity.EntityPanel.Types;
+
+public class PanelMenus
+{
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace PELDEBEX.ServerCluster.Object;
+
+public interface IOwnerBase
+{
+    Guid OwnerId { get; }
+}
