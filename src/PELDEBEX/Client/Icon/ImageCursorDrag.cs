@@ -26,7 +26,8 @@ public static class ImageCursorDrag
         var font = listView.Font;
         var textSize = TextRenderer.MeasureText(item.Text, font);
         var countText = count > 1 ? count.ToString() : null;
-        var width = Math.Min(MaxSize, 16 + 2 + textSize.Width + (countText == null ? 0 : 24));
+        // Mono's X11 cursors take whole bytes of mask bits, so the width is a multiple of 8.
+        var width = Math.Min(MaxSize, (16 + 2 + textSize.Width + (countText == null ? 0 : 24) + 7) / 8 * 8);
         var height = Math.Min(MaxSize, Math.Max(20, Math.Max(bounds.Height, textSize.Height)) + 8);
 
         using var bitmap = new Bitmap(width, height, PixelFormat.Format32bppArgb);
