@@ -643,9 +643,9 @@ public class CtrlListView : ListView
 
             indexSet.Add(index);
 
-            // minIndex is the first entity found in the list in input order, not the lowest index.
-            // It is the item that is scrolled into view and focused.
-            minIndex ??= index;
+            // minIndex is the lowest index selected. It is the item that is scrolled into view and
+            // focused.
+            minIndex = Math.Min(minIndex ?? index, index);
         }
 
         if (indexSet.Count == 0)
@@ -681,10 +681,11 @@ public class CtrlListView : ListView
         }
 
         OnSelectedEntitiesChanged();
-        // A single selection is raised at once as well as through the debounce. Because the tick
-        // compares id sets, the same set does not fire a second time.
+        // A single selection is raised at once as well as through the debounce. Its id set is kept
+        // first: the tick compares id sets, so the same set does not fire a second time.
         if (indexSet.Count == 1)
         {
+            m_SelectedEntityIdSet = new HashSet<Guid>(SelectedEntities.Select(ib => ib.Entity.Id));
             RaiseSelectedEntitiesChanged();
         }
     }
