@@ -50,6 +50,12 @@ internal sealed class RecordBindItem : IListViewBindItem
 /// </summary>
 internal sealed class RecordComparer : EntityComparer
 {
+    public RecordComparer()
+    {
+        // Rows are grouped by type (SortByType is on by default), so type-ahead scans them in order.
+        ShowType = true;
+    }
+
     public override int Compare(IListViewBindItem x, IListViewBindItem y)
     {
         var result = SortByType ? x.EntityItem.EntityType.CompareTo(y.EntityItem.EntityType) : 0;
