@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using PELDEBEX.Client.Entity;
 using PELDEBEX.Client.Framework.Business;
@@ -70,6 +71,7 @@ internal sealed class TestPanel : ctrlListViewPanel
     public Func<IList<IEntityItem>> Loader = () => new List<IEntityItem>();
     public EntityComparer Comparer = new NameComparer();
     public IEntityItem MenusParent;
+    public IEntityItem ContentParent;
     public Func<IDictionary<EntityType, IList<EntityRelationType>>> ChildRelations = () => null;
     public int ChildRelationCalls;
 
@@ -92,6 +94,13 @@ internal sealed class TestPanel : ctrlListViewPanel
         EntityRelationType parentRelation, IEntityItem[] selectedItems)
     {
         MenusParent = parentEntity;
+        return null;
+    }
+
+    protected override IList<ItemType> _GetPanelContentItems(IEntityItem parentEntity, EntityRelationType parentRelation,
+        IEntityItem[] selectedItems)
+    {
+        ContentParent = parentEntity;
         return null;
     }
 
@@ -132,6 +141,48 @@ internal sealed class Host : Form, IMultiPanel
     public string[] Rows() => Enumerable.Range(0, List.Items.Count).Select(i => List.Items[i].Text).ToArray();
 
     public string[] Selected() => List.SelectedEntities.Select(e => e.Name).OrderBy(n => n).ToArray();
+
+    public void Load() => Panel.LoadItems(null, EntityRelationType.System);
+
+    /// <summary>
+    ///     Calls one of the list's protected On... methods, as its window would.
+    /// </summary>
+    public void Raise(string method, EventArgs e)
+    {
+        typeof(Control).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(List, new object[] { e });
+    }
+
+    public void Key(Keys keyData) => Raise("OnKeyDown", new KeyEventArgs(keyData));
+
+    /// <summary>
+    ///     Screen point in the middle of a row.
+    /// </summary>
+    public System.Drawing.Point RowPoint(int index)
+    {
+        var bounds = List.GetItemRect(index);
+        return List.PointToScreen(new System.Drawing.Point(bounds.X + (bounds.Width / 2), bounds.Y + (bounds.Height / 2)));
+    }
+
+    /// <summary>
+    ///     Runs action and closes the message box it opens; gives that box's caption, or null.
+    /// </summary>
+    public static string CloseMessageBox(Action action)
+    {
+        string caption = null;
+        using var timer = new Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            var box = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.GetType().Name.Contains("MessageBox"));
+            if (box != null)
+            {
+                caption = box.Text;
+                box.Close();
+            }
+        };
+        timer.Start();
+        action();
+        return caption;
+    }
 
     public static void Pump(int milliseconds)
     {

@@ -1,0 +1,93 @@
+using System.Collections.Generic;
+using System.Linq;
+using DevExpress.Utils.Win.Hook;
+using PELDEBEX.Client.Framework.Business;
+using Xunit;
+
+namespace PELDEBEX.Tests;
+
+public class SelectTests
+{
+    private sealed class Controller : IHookController
+    {
+    }
+
+    [Fact]
+    public void SelectItemsSelectsThoseAndAnnouncesASingleOneFromThePanel()
+    {
+        var records = new[] { new Record("A"), new Record("B"), new Record("C"), new Record("D") };
+        using var host = new Host(records);
+        host.Load();
+        var calls = new List<(object Sender, string[] Names)>();
+        host.Panel.SelectedEntitiesChanged += (sender, _, entities, _, _, _) =>
+            calls.Add((sender, entities.Select(e => e.Name).ToArray()));
+
+        host.Panel.SelectItems(new IEntityItem[] { records[3], records[1] });
+        Assert.Equal(new[] { "B", "D" }, host.Selected());
+        Assert.Equal(1, host.List.FocusedItem.Index);
+
+        Host.Pump(150);
+        calls.Clear();
+        host.Panel.SelectItems(new IEntityItem[] { records[2] });
+        Host.Pump(150);
+
+        Assert.Equal(new[] { "C" }, host.Selected());
+        var call = Assert.Single(calls);
+        Assert.Same(host.Panel, call.Sender);
+        Assert.Equal(new[] { "C" }, call.Names);
+    }
+
+    [Fact]
+    public void DisabledRecordOfHiddenTypeIsReportedAndSkipped()
+    {
+        var hidden = new Record("Hidden", disabled: true);
+        var shown = new Record("Shown");
+        using var host = new Host(hidden, shown);
+        host.Load();
+
+        var caption = Host.CloseMessageBox(() => host.Panel.SelectItems(new IEntityItem[] { hidden, shown }));
+
+        Assert.Equal("PELDEBEX", caption);
+        Assert.Equal(new[] { "Shown" }, host.Selected());
+    }
+
+    [Fact]
+    public void BatchOfScatteredRecordsSelectsExactlyThoseWithHooksSuspended()
+    {
+        var records = Enumerable.Range(0, 3000).Select(i => new Record($"R{i:D4}")).ToArray();
+        using var host = new Host(records);
+        host.Load();
+        var wanted = records.Where((_, i) => i % 3 == 1).ToArray();
+        var manager = HookManager.DefaultManager;
+        var controller = new Controller();
+        manager.AddController(controller);
+        var countsDuringBatch = new HashSet<int>();
+        host.List.RetrieveVirtualItem += (_, _) =>
+            countsDuringBatch.Add(manager.HookHash[HookManager.CurrentThread].HookControllers.Count);
+        try
+        {
+            host.Panel.SelectItems(wanted);
+
+            Assert.Contains(0, countsDuringBatch);
+            Assert.Contains(controller, manager.HookHash[HookManager.CurrentThread].HookControllers);
+        }
+        finally
+        {
+            manager.RemoveController(controller);
+        }
+
+        Assert.Equal(wanted.Select(r => r.Name), host.Selected());
+    }
+
+    [Fact]
+    public void AllRecordsAreSelectedTogether()
+    {
+        var records = new[] { new Record("A"), new Record("B"), new Record("C") };
+        using var host = new Host(records);
+        host.Load();
+
+        host.Panel.SelectItems(records.Reverse().ToArray());
+
+        Assert.Equal(new[] { "A", "B", "C" }, host.Selected());
+    }
+}
