@@ -15,7 +15,7 @@ public class DragDropTests
         var a = new Record("A");
         var b = new Record("B");
         using var host = new Host(a, b, new Record("C"));
-        host.Load();
+        host.LoadRecords();
         host.Panel.SelectItems(new IEntityItem[] { a });
         var data = host.Panel._DragItem(host.List, null);
 

@@ -15,7 +15,7 @@ public class EditTests
     public void AddItemPutsRecordsInTheirSortedPlaceOnce()
     {
         using var host = new Host(new Record("B"), new Record("D"));
-        host.Load();
+        host.LoadRecords();
         var totals = new List<int>();
         host.List.ItemCountChanged += (_, e) => totals.Add(e.Total);
         var c = new Record("C");
@@ -34,7 +34,7 @@ public class EditTests
     {
         var d = new Record("D");
         using var host = new Host(new Record("B"), d, new Record("F"), new Record("H"), new Record("K"));
-        host.Load();
+        host.LoadRecords();
         host.Panel.SelectItems(new IEntityItem[] { d });
 
         // A renamed record equal to another lands beside it on the side it came from.
@@ -58,7 +58,7 @@ public class EditTests
     {
         var c = new Record("C");
         using var host = new Host(new Record("A"), new Record("B"), c);
-        host.Load();
+        host.LoadRecords();
         host.Panel.SelectItems(new IEntityItem[] { c });
         var total = -1;
         host.List.ItemCountChanged += (_, e) => total = e.Total;
@@ -79,7 +79,7 @@ public class EditTests
         DisplaySort.ShowDisabledOptions[EntityType.Company] = true;
         try
         {
-            host.Load();
+            host.LoadRecords();
             host.Panel.SelectItems(new IEntityItem[] { d });
 
             host.List.ShowDisabled(false);
@@ -101,7 +101,7 @@ public class EditTests
     {
         var a = new Record("A");
         using var host = new Host(a, new Record("B"), new Record("C"));
-        host.Load();
+        host.LoadRecords();
         host.Panel.SelectItems(new IEntityItem[] { a });
 
         host.Panel.Comparer.SortOrder = SortOrder.Descending;

@@ -142,7 +142,7 @@ internal sealed class Host : Form, IMultiPanel
 
     public string[] Selected() => List.SelectedEntities.Select(e => e.Name).OrderBy(n => n).ToArray();
 
-    public void Load() => Panel.LoadItems(null, EntityRelationType.System);
+    public void LoadRecords() => Panel.LoadItems(null, EntityRelationType.System);
 
     /// <summary>
     ///     Calls one of the list's protected On... methods, as its window would.

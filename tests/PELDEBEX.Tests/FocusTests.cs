@@ -13,7 +13,7 @@ public class FocusTests
     public void EnteringAndDoubleClickingAreReportedByThePanel()
     {
         using var host = new Host(new Record("A"), new Record("B"));
-        host.Load();
+        host.LoadRecords();
         var calls = new List<string>();
         host.Panel.PanelReceiveFocus += (sender, panel, entities, _, _, _) =>
             calls.Add($"focus {sender == host.Panel && panel == host.Panel} {string.Join(",", entities.Select(e => e.Name))}");

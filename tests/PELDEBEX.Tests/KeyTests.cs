@@ -12,7 +12,7 @@ public class KeyTests
     public void CtrlASelectsAllAndEnterAndDeleteHandOnTheSelection()
     {
         using var host = new Host(new Record("A"), new Record("B"), new Record("C"));
-        host.Load();
+        host.LoadRecords();
         var calls = new List<string>();
         host.Panel.OpenEntities += (sender, _, entities, _, _, _) =>
             calls.Add($"open {sender == host.Panel} {string.Join(",", entities.Select(e => e.Name))}");
@@ -41,7 +41,7 @@ public class KeyTests
         using var host = new Host(new Record("Ab"), new Record("Ad"), new Record("Ba"),
             new Record("Aa", EntityType.Contact));
         var comparer = host.Panel.Comparer;
-        host.Load();
+        host.LoadRecords();
 
         // Ascending by name, binary search: Aa Ab Ad Ba.
         Type(host, "a");

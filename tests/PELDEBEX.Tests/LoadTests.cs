@@ -31,7 +31,7 @@ public class LoadTests
         DisplaySort.ShowDisabledOptions[EntityType.Company] = true;
         try
         {
-            host.Load();
+            host.LoadRecords();
         }
         finally
         {
@@ -47,7 +47,7 @@ public class LoadTests
         using var host = new Host();
         host.Panel.Loader = () => throw new InvalidOperationException("offline");
 
-        var caption = Host.CloseMessageBox(host.Load);
+        var caption = Host.CloseMessageBox(host.LoadRecords);
 
         Assert.Equal("Warning", caption);
     }

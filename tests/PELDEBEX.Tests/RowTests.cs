@@ -16,7 +16,7 @@ public class RowTests
         DisplaySort.ShowDisabledOptions[EntityType.Company] = true;
         try
         {
-            host.Load();
+            host.LoadRecords();
         }
         finally
         {

@@ -17,7 +17,7 @@ public class SelectTests
     {
         var records = new[] { new Record("A"), new Record("B"), new Record("C"), new Record("D") };
         using var host = new Host(records);
-        host.Load();
+        host.LoadRecords();
         var calls = new List<(object Sender, string[] Names)>();
         host.Panel.SelectedEntitiesChanged += (sender, _, entities, _, _, _) =>
             calls.Add((sender, entities.Select(e => e.Name).ToArray()));
@@ -43,7 +43,7 @@ public class SelectTests
         var hidden = new Record("Hidden", disabled: true);
         var shown = new Record("Shown");
         using var host = new Host(hidden, shown);
-        host.Load();
+        host.LoadRecords();
 
         var caption = Host.CloseMessageBox(() => host.Panel.SelectItems(new IEntityItem[] { hidden, shown }));
 
@@ -56,7 +56,7 @@ public class SelectTests
     {
         var records = Enumerable.Range(0, 3000).Select(i => new Record($"R{i:D4}")).ToArray();
         using var host = new Host(records);
-        host.Load();
+        host.LoadRecords();
         var wanted = records.Where((_, i) => i % 3 == 1).ToArray();
         var manager = HookManager.DefaultManager;
         var controller = new Controller();
@@ -84,7 +84,7 @@ public class SelectTests
     {
         var records = new[] { new Record("A"), new Record("B"), new Record("C") };
         using var host = new Host(records);
-        host.Load();
+        host.LoadRecords();
 
         host.Panel.SelectItems(records.Reverse().ToArray());
 
