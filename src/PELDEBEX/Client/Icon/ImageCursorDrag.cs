@@ -48,7 +48,7 @@ public static class ImageCursorDrag
                 var badge = new Rectangle(width - 22, 0, 21, 16);
                 graphics.FillEllipse(Brushes.SteelBlue, badge);
                 using var countFont = new Font(font.FontFamily, 7f, FontStyle.Bold);
-                var format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+                using var format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
                 graphics.DrawString(countText, countFont, Brushes.White, badge, format);
             }
 
@@ -74,7 +74,8 @@ public static class ImageCursorDrag
         var hotSpot = new Point(
             Math.Max(0, Math.Min(width - 1, mouseDown.X - origin.X)),
             Math.Max(0, Math.Min(height - 1, mouseDown.Y - origin.Y)));
-        return new Cursor(new MemoryStream(ToCursorFile(bitmap, hotSpot)));
+        using var stream = new MemoryStream(ToCursorFile(bitmap, hotSpot));
+        return new Cursor(stream);
     }
 
     /// <summary>

@@ -1,3 +1,4 @@
+using System;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
@@ -25,9 +26,10 @@ public abstract class AsyncWorker<TArg, TResult>
         try
         {
             var task = Task.Run(() => _Run(arg));
-            while (!task.Wait(10))
+            while (!task.IsCompleted)
             {
                 Application.DoEvents();
+                ((IAsyncResult)task).AsyncWaitHandle.WaitOne(10);
             }
 
             return task.GetAwaiter().GetResult();
