@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
+using DevExpress.Utils.Win.Hook;
 using PELDEBEX.Client.Entity;
 using PELDEBEX.Client.Framework.Business;
 using PELDEBEX.Client.Framework.Main.BusinessPanel;
@@ -109,6 +110,14 @@ internal sealed class TestPanel : ctrlListViewPanel
         ChildRelationCalls++;
         return ChildRelations();
     }
+}
+
+internal sealed class HookController : IHookController
+{
+    /// <summary>
+    ///     How many hook controllers the calling thread has.
+    /// </summary>
+    public static int Count() => HookManager.DefaultManager.HookHash[HookManager.CurrentThread].HookControllers.Count;
 }
 
 /// <summary>

@@ -8,35 +8,29 @@ namespace PELDEBEX.Tests;
 
 public class HookSuspendScopeTests
 {
-    private sealed class Controller : IHookController
-    {
-    }
-
-    private static int Count() => HookManager.DefaultManager.HookHash[HookManager.CurrentThread].HookControllers.Count;
-
     [Fact]
     public void ControllersAreOutFromAThousandUntilTheOuterScopeEnds()
     {
         var manager = HookManager.DefaultManager;
-        IHookController first = new Controller(), second = new Controller();
+        IHookController first = new HookController(), second = new HookController();
         manager.AddController(first);
         manager.AddController(second);
         try
         {
             Assert.Null(HookSuspendScope.Suspend(999));
-            Assert.Equal(2, Count());
+            Assert.Equal(2, HookController.Count());
 
             using (var outer = HookSuspendScope.Suspend(1000))
             {
                 Assert.NotNull(outer);
-                Assert.Equal(0, Count());
+                Assert.Equal(0, HookController.Count());
                 var inner = HookSuspendScope.Suspend(5000);
                 Assert.NotNull(inner);
                 inner.Dispose();
-                Assert.Equal(0, Count());
+                Assert.Equal(0, HookController.Count());
             }
 
-            Assert.Equal(2, Count());
+            Assert.Equal(2, HookController.Count());
         }
         finally
         {
@@ -53,9 +47,9 @@ public class HookSuspendScopeTests
         var thread = new Thread(() =>
         {
             none = HookSuspendScope.Suspend(1000);
-            HookManager.DefaultManager.AddController(new Controller());
+            HookManager.DefaultManager.AddController(new HookController());
             using var scope = HookSuspendScope.Suspend(1000);
-            count = Count();
+            count = HookController.Count();
         });
         thread.Start();
         thread.Join();

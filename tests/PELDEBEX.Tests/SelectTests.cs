@@ -8,10 +8,6 @@ namespace PELDEBEX.Tests;
 
 public class SelectTests
 {
-    private sealed class Controller : IHookController
-    {
-    }
-
     [Fact]
     public void SelectItemsSelectsThoseAndAnnouncesASingleOneFromThePanel()
     {
@@ -59,11 +55,11 @@ public class SelectTests
         host.LoadRecords();
         var wanted = records.Where((_, i) => i % 3 == 1).ToArray();
         var manager = HookManager.DefaultManager;
-        var controller = new Controller();
+        var controller = new HookController();
         manager.AddController(controller);
         var countsDuringBatch = new HashSet<int>();
         host.List.RetrieveVirtualItem += (_, _) =>
-            countsDuringBatch.Add(manager.HookHash[HookManager.CurrentThread].HookControllers.Count);
+            countsDuringBatch.Add(HookController.Count());
         try
         {
             host.Panel.SelectItems(wanted);

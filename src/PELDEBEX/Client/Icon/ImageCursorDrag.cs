@@ -52,9 +52,9 @@ public static class ImageCursorDrag
                 graphics.DrawString(countText, countFont, Brushes.White, badge, format);
             }
 
+            var mark = new Rectangle(1, height - 13, 12, 12);
             if (!ifAllow)
             {
-                var mark = new Rectangle(1, height - 13, 12, 12);
                 using var pen = new Pen(Color.Red, 2f);
                 graphics.FillEllipse(Brushes.White, mark);
                 graphics.DrawEllipse(pen, mark);
@@ -62,7 +62,6 @@ public static class ImageCursorDrag
             }
             else if (ifLink)
             {
-                var mark = new Rectangle(1, height - 13, 12, 12);
                 graphics.FillRectangle(Brushes.White, mark);
                 graphics.DrawRectangle(Pens.Black, mark);
                 using var pen = new Pen(Color.Black, 1.5f) { EndCap = LineCap.ArrowAnchor };
