@@ -14,8 +14,10 @@ public class EditTests
     [Fact]
     public void AddItemPutsRecordsInTheirSortedPlaceOnce()
     {
-        using var host = new Host(new Record("B"), new Record("D"));
+        var b = new Record("B");
+        using var host = new Host(b, new Record("D"));
         host.LoadRecords();
+        host.Panel.SelectItems(new IEntityItem[] { b });
         var totals = new List<int>();
         host.List.ItemCountChanged += (_, e) => totals.Add(e.Total);
         var c = new Record("C");
@@ -26,6 +28,7 @@ public class EditTests
         }
 
         Assert.Equal(new[] { "A", "B", "C", "D", "E" }, host.Rows());
+        Assert.Equal(new[] { "B" }, host.Selected());
         Assert.Equal(new[] { 3, 4, 5 }, totals);
     }
 
@@ -54,20 +57,23 @@ public class EditTests
     }
 
     [Fact]
-    public void RemovingTheSelectedLastRowSelectsTheNewLast()
+    public void RemovingARowKeepsTheSelectionOrSelectsTheNewLast()
     {
+        var b = new Record("B");
         var c = new Record("C");
-        using var host = new Host(new Record("A"), new Record("B"), c);
+        using var host = new Host(new Record("A"), b, c);
         host.LoadRecords();
-        host.Panel.SelectItems(new IEntityItem[] { c });
+        host.Panel.SelectItems(new IEntityItem[] { b });
         var total = -1;
         host.List.ItemCountChanged += (_, e) => total = e.Total;
 
         Assert.True(host.List.RemoveItem(c.Id));
-
-        Assert.Equal(new[] { "A", "B" }, host.Rows());
         Assert.Equal(new[] { "B" }, host.Selected());
-        Assert.Equal(2, total);
+
+        Assert.True(host.List.RemoveItem(b.Id));
+        Assert.Equal(new[] { "A" }, host.Rows());
+        Assert.Equal(new[] { "A" }, host.Selected());
+        Assert.Equal(1, total);
         Assert.False(host.List.RemoveItem(c.Id));
     }
 

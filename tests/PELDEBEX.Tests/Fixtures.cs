@@ -149,6 +149,15 @@ internal sealed class Host : Form, IMultiPanel
 
     public string[] Rows() => Enumerable.Range(0, List.Items.Count).Select(i => List.Items[i].Text).ToArray();
 
+    /// <summary>
+    ///     Whether the row at index lies wholly within the list's visible rows.
+    /// </summary>
+    public bool RowVisible(int index)
+    {
+        var bounds = List.GetItemRect(index);
+        return bounds.Top >= 0 && bounds.Bottom <= List.ClientSize.Height;
+    }
+
     public string[] Selected() => List.SelectedEntities.Select(e => e.Name).OrderBy(n => n).ToArray();
 
     public void LoadRecords() => Panel.LoadItems(null, EntityRelationType.System);

@@ -67,4 +67,16 @@ public class KeyTests
         Type(host, "aa");
         Assert.Equal(new[] { "Aa" }, host.Selected());
     }
+
+    [Fact]
+    public void TheRecordThatAPrefixFindsIsScrolledIntoView()
+    {
+        using var host = new Host(Enumerable.Range(0, 3000).Select(i => (IEntityItem)new Record($"Unit {i:D4}")).ToArray());
+        host.LoadRecords();
+
+        Type(host, "unit 15");
+
+        Assert.Equal(new[] { "Unit 1500" }, host.Selected());
+        Assert.True(host.RowVisible(1500));
+    }
 }

@@ -76,6 +76,22 @@ public class SelectTests
     }
 
     [Fact]
+    public void FarDownSelectionIsScrolledIntoViewAndALongRunIsSelectedWhole()
+    {
+        var records = Enumerable.Range(0, 5000).Select(i => new Record($"R{i:D4}")).ToArray();
+        using var host = new Host(records);
+        host.LoadRecords();
+
+        host.Panel.SelectItems(new IEntityItem[] { records[4000] });
+        Assert.True(host.RowVisible(4000));
+
+        var run = records.Skip(1250).Take(2500).ToArray();
+        host.Panel.SelectItems(run);
+        Assert.Equal(run.Select(r => r.Name), host.Selected());
+        Assert.True(host.RowVisible(1250));
+    }
+
+    [Fact]
     public void AllRecordsAreSelectedTogether()
     {
         var records = new[] { new Record("A"), new Record("B"), new Record("C") };
