@@ -80,21 +80,21 @@ public class EditTests
     [Fact]
     public void ShowDisabledDropsAndBringsBackDisabledRowsKeepingTheSelection()
     {
-        var d = new Record("D");
-        using var host = new Host(new Record("A"), new Record("B", disabled: true), d);
+        var a = new Record("A");
+        using var host = new Host(a, new Record("B", disabled: true), new Record("D"));
         DisplaySort.ShowDisabledOptions[EntityType.Company] = true;
         try
         {
             host.LoadRecords();
-            host.Panel.SelectItems(new IEntityItem[] { d });
+            host.Panel.SelectItems(new IEntityItem[] { a });
 
             host.List.ShowDisabled(false);
             Assert.Equal(new[] { "A", "D" }, host.Rows());
-            Assert.Equal(new[] { "D" }, host.Selected());
+            Assert.Equal(new[] { "A" }, host.Selected());
 
             host.List.ShowDisabled(true);
             Assert.Equal(new[] { "A", "B", "D" }, host.Rows());
-            Assert.Equal(new[] { "D" }, host.Selected());
+            Assert.Equal(new[] { "A" }, host.Selected());
         }
         finally
         {

@@ -565,6 +565,8 @@ public class CtrlListView : ListView
         if (showDisabled)
         {
             LoadItems(ParentEntity, ParentRelation);
+            // LoadItems empties the list first, which drops the selection even where its indices stay.
+            selectedItemIndexSet.Clear();
         }
         else
         {
