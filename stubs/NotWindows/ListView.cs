@@ -28,6 +28,11 @@ public class ListView : System.Windows.Forms.ListView
         get => base.VirtualListSize;
         set
         {
+            if (value == base.VirtualListSize)
+            {
+                return;
+            }
+
             var kept = SelectedIndices.Cast<int>().Where(index => index < value).ToList();
             base.VirtualListSize = value;
             foreach (var index in kept)
@@ -109,7 +114,6 @@ public class ListView : System.Windows.Forms.ListView
     /// </summary>
     protected override void WndProc(ref Message m)
     {
-        var flags = (int)m.WParam;
         if (m.Msg == LVM_SETSELECTIONMARK)
         {
             m.Result = (IntPtr)m_SelectionMark;
@@ -117,7 +121,8 @@ public class ListView : System.Windows.Forms.ListView
             return;
         }
 
-        if (m.Msg == WM_LBUTTONDOWN && (flags & MK_SHIFT) != 0 && m_SelectionMark >= 0)
+        var flags = m.Msg == WM_LBUTTONDOWN ? (int)m.WParam : 0;
+        if ((flags & MK_SHIFT) != 0 && m_SelectionMark >= 0)
         {
             var point = (int)m.LParam;
             var item = GetItemAt(point & 0xFFFF, point >> 16);
