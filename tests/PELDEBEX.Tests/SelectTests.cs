@@ -31,6 +31,12 @@ public class SelectTests
         var call = Assert.Single(calls);
         Assert.Same(host.Panel, call.Sender);
         Assert.Equal(new[] { "C" }, call.Names);
+
+        calls.Clear();
+        host.Panel.SelectItems(new IEntityItem[] { records[0], records[1] });
+        host.Dispose();
+        Host.Pump(150);
+        Assert.Empty(calls);
     }
 
     [Fact]

@@ -237,10 +237,10 @@ public class CtrlListView : ListView
         SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
         SetStyle(ControlStyles.EnableNotifyMessage, true);
 
-        m_TimerSearch = new Timer { Interval = m_SearchTickedTimer };
+        m_TimerSearch = new Timer(components) { Interval = m_SearchTickedTimer };
         m_TimerSearch.Tick += Timer_Search_Tick;
 
-        m_TimerSelectedEntitiesChanged = new Timer { Interval = m_SelectedEntitiesChangedTickedTimer };
+        m_TimerSelectedEntitiesChanged = new Timer(components) { Interval = m_SelectedEntitiesChangedTickedTimer };
         m_TimerSelectedEntitiesChanged.Tick += Timer_SelectedEntitiesChanged_Tick;
 
         SmallImageList = ControlIconList.ImageList;
