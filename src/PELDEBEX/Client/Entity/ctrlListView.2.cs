@@ -127,9 +127,11 @@ namespace PELDEBEX.Client.Entity
 			this.SetStyle(ControlStyles.EnableNotifyMessage, true);
 			
 			m_timerKeyUpChangeSelection				= new System.Timers.Timer(KeyUpChangeSelectionDuration);
+			m_timerKeyUpChangeSelection.SynchronizingObject = this;
 			m_timerKeyUpChangeSelection.Elapsed    += new ElapsedEventHandler(m_timerKeyUpChangeSelection_Elapsed);
 			
 			m_timerPanelEnter						= new System.Timers.Timer(PanelEnterDuration);
+			m_timerPanelEnter.SynchronizingObject	= this;
 			m_timerPanelEnter.Elapsed			   += new ElapsedEventHandler(m_timerPanelEnter_Elapsed);
 			
 			SmallImageList          				= ControlIconList.ImageList;
@@ -276,8 +278,7 @@ namespace PELDEBEX.Client.Entity
 		}
 		
 		/// <summary>
-		/// System.Timers.Timer raises this on a thread-pool thread. raiseSelectedEntitiesChanged
-		/// marshals to the UI thread when the handle exists.
+		/// The timer's SynchronizingObject is this control, so this runs on the UI thread.
 		/// </summary>
 		private void m_timerKeyUpChangeSelection_Elapsed(object sender, ElapsedEventArgs e)
 		{
