@@ -869,8 +869,10 @@ namespace PELDEBEX.Client.Entity
 			
 			finally
 			{
-				// Restores the cursor even if the drag throws.
+				// Restores the cursor and frees both drag cursors, even if the drag throws.
 				Cursor.Current = m_cursorPrevious;
+				m_cursorAllow.Dispose();
+				m_cursorDeny.Dispose();
 			}
 		}
 
@@ -912,8 +914,9 @@ namespace PELDEBEX.Client.Entity
 					this.Invalidate(m_rectHighlighted);
 								
 				m_rectHighlighted = itemOver.Bounds;
-				Graphics graphics = Graphics.FromHwnd(this.Handle);
-				graphics.FillRectangle(new SolidBrush(Color.FromArgb(HighlightAlpha, ctrlListView.HighlightColor)), m_rectHighlighted);
+				using (Graphics graphics = Graphics.FromHwnd(this.Handle))
+				using (SolidBrush brush = new SolidBrush(Color.FromArgb(HighlightAlpha, ctrlListView.HighlightColor)))
+					graphics.FillRectangle(brush, m_rectHighlighted);
 			}
 			
 			// scroll when over the auto scroll region
@@ -1062,6 +1065,8 @@ namespace PELDEBEX.Client.Entity
 		{
 			if (disposing)
 			{
+				m_timerKeyUpChangeSelection.Dispose();
+				m_timerPanelEnter.Dispose();
 				if (components != null)
 				{
 					components.Dispose();
