@@ -45,20 +45,20 @@ public class CtrlListView : ListView
 
         // The overload is looked up by its exact (int, int, int) signature. If it is missing, the
         // delegate creation below fails, so the type initializer fails.
-        m_EnsureVisibleMethod_ListView = typeof(ListView).GetMethod(
+        m_SetItemStateMethod_ListView = typeof(ListView).GetMethod(
             name: "SetItemState",
             bindingAttr: BindingFlags.Instance | BindingFlags.NonPublic,
             binder: null,
             types: new[] { typeof(int), typeof(int), typeof(int) },
             modifiers: null);
-        ms_EnsureVisible = MakeEnsureVisible();
+        ms_SetItemState = MakeSetItemState();
         s_HighlightColor = Color.FromKnownColor(KnownColor.Highlight);
     }
 
-    private static Action<ListView, int, int, int> MakeEnsureVisible()
+    private static Action<ListView, int, int, int> MakeSetItemState()
     {
         return (Action<ListView, int, int, int>)Delegate.CreateDelegate(
-            typeof(Action<ListView, int, int, int>), m_EnsureVisibleMethod_ListView);
+            typeof(Action<ListView, int, int, int>), m_SetItemStateMethod_ListView);
     }
 
     #endregion
@@ -122,12 +122,12 @@ public class CtrlListView : ListView
     /// <summary>
     ///     ListView 非公开方法（index, state, mask）的反射信息
     /// </summary>
-    private static readonly MethodInfo m_EnsureVisibleMethod_ListView;
+    private static readonly MethodInfo m_SetItemStateMethod_ListView;
 
     /// <summary>
     ///     上述方法的委托，用于设置项的选中状态
     /// </summary>
-    private static readonly Action<ListView, int, int, int> ms_EnsureVisible;
+    private static readonly Action<ListView, int, int, int> ms_SetItemState;
 
     private Action m_RaiseSelectedEntitiesChanged;
 
@@ -1476,7 +1476,7 @@ public class CtrlListView : ListView
 
         // The reflected non-public overload takes (index, state, mask). Index -1 applies the
         // change to every item at once, and the mask limits the change to the selected bit.
-        ms_EnsureVisible(this, index, selected ? LVIS_SELECTED : 0, LVIS_SELECTED);
+        ms_SetItemState(this, index, selected ? LVIS_SELECTED : 0, LVIS_SELECTED);
     }
 
     private void _MarkSelectedEntitiesNotValid()
