@@ -74,7 +74,7 @@ public class CtrlListView : ListView
     /// <summary>
     ///     间隔：用于模糊查询时的输入计时
     /// </summary>
-    private readonly int m_SearchTickedTimer = Global.Global.EntityPanelSearchDebounceInterval;
+    private readonly int m_SearchDebounceInterval = Global.Global.EntityPanelSearchDebounceInterval;
 
     private Timer m_TimerSearch;
 
@@ -86,7 +86,7 @@ public class CtrlListView : ListView
     /// <summary>
     ///     普通项字体
     /// </summary>
-    private Font m_FontDisable;
+    private Font m_FontNormal;
 
     /// <summary>
     ///     选中项字体
@@ -98,7 +98,7 @@ public class CtrlListView : ListView
     /// <summary>
     ///     间隔：用于更新选中项 label 显示
     /// </summary>
-    private readonly int m_SelectedEntitiesChangedTickedTimer =
+    private readonly int m_SelectedEntitiesChangedDebounceInterval =
         Global.Global.EntityPanelSelectedIndexChangedDebounceInterval;
 
     private IList<IEntityItem> m_SelectedEntities;
@@ -154,12 +154,12 @@ public class CtrlListView : ListView
     /// <summary>
     ///     上一次拖动到达项边缘时滚动项的时间
     /// </summary>
-    private DateTime m_DragOverTimeVScroll = DateTime.UtcNow;
+    private DateTime m_DragOverTimeScrollUp = DateTime.UtcNow;
 
     /// <summary>
     ///     上一次拖动到达项边缘时滚动项的时间
     /// </summary>
-    private DateTime m_DragOverTimeHScroll = DateTime.UtcNow;
+    private DateTime m_DragOverTimeScrollDown = DateTime.UtcNow;
 
     /// <summary>
     ///     拖动时是否开始计算 Drag over 动作
@@ -237,15 +237,15 @@ public class CtrlListView : ListView
         SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
         SetStyle(ControlStyles.EnableNotifyMessage, true);
 
-        m_TimerSearch = new Timer(components) { Interval = m_SearchTickedTimer };
+        m_TimerSearch = new Timer(components) { Interval = m_SearchDebounceInterval };
         m_TimerSearch.Tick += Timer_Search_Tick;
 
-        m_TimerSelectedEntitiesChanged = new Timer(components) { Interval = m_SelectedEntitiesChangedTickedTimer };
+        m_TimerSelectedEntitiesChanged = new Timer(components) { Interval = m_SelectedEntitiesChangedDebounceInterval };
         m_TimerSelectedEntitiesChanged.Tick += Timer_SelectedEntitiesChanged_Tick;
 
         SmallImageList = ControlIconList.ImageList;
         LargeImageList = ControlIconList.ImageList;
-        m_FontDisable = Font;
+        m_FontNormal = Font;
         m_FontSelected = new Font(Font, FontStyle.Bold);
 
         ResumeLayout(false);
@@ -982,7 +982,7 @@ public class CtrlListView : ListView
         item.ImageIndex = bindItem.ImageIndex;
         item.Text = bindItem.Text;
 
-        var font = item.Selected ? m_FontSelected : m_FontDisable;
+        var font = item.Selected ? m_FontSelected : m_FontNormal;
         if (bindItem.EntityItem.IfDisabled)
         {
             item.Font = font;
@@ -1369,7 +1369,7 @@ public class CtrlListView : ListView
                 WindowsAPI.SendMessage(Handle, LVM_SETSELECTIONMARK, 0, rangeLeft);
                 // The item must be scrolled into view before its rectangle is read. Otherwise the
                 // click point could fall outside the client area and select nothing.
-                VerticalScroll2Bottom(rangeRight, MK_SHIFT | MK_CONTROL);
+                ScrollToItemAndClick(rangeRight, MK_SHIFT | MK_CONTROL);
             }
         }
     }
@@ -1377,16 +1377,16 @@ public class CtrlListView : ListView
     /// <summary>
     ///     逐项设置选中状态，按选中项和未选中项中较少的一方处理
     /// </summary>
-    private void SetItemsStateInMassiveInBatch(ISet<int> seledIndices, int totalSize)
+    private void SetItemsStateInMassiveInBatch(ISet<int> selectedIndexSet, int totalSize)
     {
         // If the selection is no larger than the rest, everything is cleared and the selection is
         // set. Otherwise everything is selected and the rest is cleared. Either way, at most half
         // of the items are touched one by one.
-        if (seledIndices.Count <= totalSize - seledIndices.Count)
+        if (selectedIndexSet.Count <= totalSize - selectedIndexSet.Count)
         {
             SetItemState(-1, false);
 
-            foreach (var index in seledIndices)
+            foreach (var index in selectedIndexSet)
             {
                 SetItemState(index, true);
             }
@@ -1397,7 +1397,7 @@ public class CtrlListView : ListView
 
             for (var index = 0; index < totalSize; index++)
             {
-                if (!seledIndices.Contains(index))
+                if (!selectedIndexSet.Contains(index))
                 {
                     SetItemState(index, false);
                 }
@@ -1409,18 +1409,18 @@ public class CtrlListView : ListView
     ///     统计连续区间段
     /// </summary>
     /// <returns>list (range_left,range_right)</returns>
-    private static List<(int, int)> CalculateContinuousRanges(ISet<int> seledIndices)
+    private static List<(int, int)> CalculateContinuousRanges(ISet<int> selectedIndexSet)
     {
         var result = new List<(int, int)>();
 
-        if (seledIndices.Count == 0)
+        if (selectedIndexSet.Count == 0)
         {
             return result;
         }
 
         // Sorting the copy means neighbouring indices form runs. Example: {7, 3, 4, 5, 9} gives
         // (3,5), (7,7), (9,9).
-        List<int> keys = new(seledIndices);
+        List<int> keys = new(selectedIndexSet);
         keys.Sort();
 
         var left = keys[0];
@@ -1450,7 +1450,7 @@ public class CtrlListView : ListView
     /// <summary>
     ///     滚动到指定项并在项中心模拟鼠标点击
     /// </summary>
-    private void VerticalScroll2Bottom(int index, int chopLength)
+    private void ScrollToItemAndClick(int index, int keyFlags)
     {
         EnsureVisible(index);
         var itemRectangle = GetItemRect(index);
@@ -1458,10 +1458,10 @@ public class CtrlListView : ListView
         var itemX = itemRectangle.Left + (itemRectangle.Width / 2);
         // The point is packed as lParam for a mouse message: Y goes in the high 16 bits and X in
         // the low 16 bits. Example: a center of (30, 200) gives (200 << 16) | 30.
-        var itemY = (itemRectangle.Top + (itemRectangle.Height / 2)) << 0x10 | (itemX & 0x0000FFFF);
+        var lParam = (itemRectangle.Top + (itemRectangle.Height / 2)) << 0x10 | (itemX & 0x0000FFFF);
 
-        WindowsAPI.SendMessage(Handle, WM_LBUTTONDOWN, MK_LBUTTON | chopLength, itemY);
-        WindowsAPI.SendMessage(Handle, WM_LBUTTONUP, chopLength, itemY);
+        WindowsAPI.SendMessage(Handle, WM_LBUTTONDOWN, MK_LBUTTON | keyFlags, lParam);
+        WindowsAPI.SendMessage(Handle, WM_LBUTTONUP, keyFlags, lParam);
     }
 
     /// <summary>
@@ -1653,11 +1653,11 @@ public class CtrlListView : ListView
                         m_BindItemList.Count > 0 &&
                         TopItem != Items[0])
                     {
-                        var ts2 = curDateTime.Subtract(m_DragOverTimeVScroll);
+                        var ts2 = curDateTime.Subtract(m_DragOverTimeScrollUp);
                         if (ts2.TotalMilliseconds >= 200)
                         {
                             _ = WindowsAPI.SendMessage(Handle, WM_VSCROLL, 0, 0);
-                            m_DragOverTimeVScroll = curDateTime;
+                            m_DragOverTimeScrollUp = curDateTime;
 
                             // The painted highlight moves with the scrolled content. Once it is
                             // off screen it is dropped, so it is not invalidated at a stale
@@ -1687,13 +1687,13 @@ public class CtrlListView : ListView
                         m_BindItemList.Count > 0 &&
                         TopItem.Index + (ClientSize.Height / TopItem.Bounds.Height) < m_BindItemList.Count)
                     {
-                        var ts2 = curDateTime.Subtract(m_DragOverTimeHScroll);
+                        var ts2 = curDateTime.Subtract(m_DragOverTimeScrollDown);
                         if (ts2.TotalMilliseconds >= 200)
                         {
                             // Scroll code 1 scrolls down one line. Code 0 in the top zone scrolls
                             // up one line.
                             _ = WindowsAPI.SendMessage(Handle, WM_VSCROLL, 1, 0);
-                            m_DragOverTimeHScroll = curDateTime;
+                            m_DragOverTimeScrollDown = curDateTime;
 
                             m_DragOverRectangle.Y -= m_DragOverRectangle.Height;
 
@@ -1825,11 +1825,11 @@ public class CtrlListView : ListView
         // The changed event fires only when the set of selected entity ids actually differs. A
         // reselection that leaves the same set in place, or a move that only shifts indices, stays
         // silent.
-        var oldSelectedIdSet = new HashSet<Guid>(m_SelectedEntities.Select(ib => ib.Entity.Id));
-        if (!oldSelectedIdSet.SetEquals(m_SelectedEntityIdSet))
+        var selectedIdSet = new HashSet<Guid>(m_SelectedEntities.Select(ib => ib.Entity.Id));
+        if (!selectedIdSet.SetEquals(m_SelectedEntityIdSet))
         {
-            //出现 SelectedIds 与之前的 oldSelectedIdSet 不相等时才传递 changed 事件
-            m_SelectedEntityIdSet = oldSelectedIdSet;
+            //出现 selectedIdSet 与之前的 m_SelectedEntityIdSet 不相等时才传递 changed 事件
+            m_SelectedEntityIdSet = selectedIdSet;
             RaiseSelectedEntitiesChanged();
         }
     }
