@@ -30,10 +30,10 @@ namespace HookSuspension {
         /// <summary>
         /// 현재 스레드의 후크 컨트롤러를 잠시 해제
         /// </summary>
-        public static IDisposable Suspend(Int32 value) {
-            // Values below 1000 skip suspension and return null, so callers must tolerate a null
+        public static IDisposable Suspend(int messageCount) {
+            // Counts below 1000 skip suspension and return null, so callers must tolerate a null
             // scope.
-            if (value < 1000) {
+            if (messageCount < 1000) {
                 return null;
             }
             suspendDepth++;
@@ -53,7 +53,7 @@ namespace HookSuspension {
                 }
                 // Iterate over a copy because RemoveController changes HookControllers during the
                 // loop.
-                foreach (IHookController controller in new List<IHookController>((IEnumerable<IHookController>)hookInfo.HookControllers)) {
+                foreach (IHookController controller in new List<IHookController>(hookInfo.HookControllers)) {
                     manager.RemoveController(controller);
                     removed.Add(controller);
                 }
