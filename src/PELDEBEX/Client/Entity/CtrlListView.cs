@@ -797,13 +797,8 @@ public class CtrlListView : ListView
         catch (Exception ex)
         {
             ls_logger.LogError(ex, "【Error】 Loading ListView items.");
-            var senderUI = (IWin32Window)this;
-            var text = LanguageService.GetString("GENERAL_INTERNET_DOWN");
-            var caption = LanguageService.GetString("TITLE_WARNING");
-            const MessageBoxIcon icon = MessageBoxIcon.Exclamation;
-            const MessageBoxButtons button = MessageBoxButtons.OK;
-
-            _ = PELDEBEXMessageBox.Show(senderUI, text, caption, button, icon);
+            _ = PELDEBEXMessageBox.Show(this, LanguageService.GetString("GENERAL_INTERNET_DOWN"),
+                LanguageService.GetString("TITLE_WARNING"), MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
         }
     }
 
@@ -943,9 +938,7 @@ public class CtrlListView : ListView
                 }
             }
 
-            var args = new ItemCountChangedEventArgs(m_BindItemList.Count);
-
-            ItemCountChanged?.Invoke(this, args);
+            ItemCountChanged?.Invoke(this, new ItemCountChangedEventArgs(m_BindItemList.Count));
             return true;
         }
 
@@ -1756,8 +1749,7 @@ public class CtrlListView : ListView
     /// </summary>
     private void this_Enter(object sender, EventArgs e)
     {
-        var selected = SelectedEntities;
-        PanelReceiveFocus?.Invoke(sender, null, selected, ParentEntity, ItemType.None, null);
+        PanelReceiveFocus?.Invoke(sender, null, SelectedEntities, ParentEntity, ItemType.None, null);
     }
 
     private void ListView_RetrieveVirtualItem(object sender, RetrieveVirtualItemEventArgs e)
@@ -1767,8 +1759,7 @@ public class CtrlListView : ListView
         if (m_SelectingItemsInBatch)
         {
             // 批量选择期间返回空项
-            var emptyItem = new ListViewItem();
-            e.Item = emptyItem;
+            e.Item = new ListViewItem();
 
             return;
         }

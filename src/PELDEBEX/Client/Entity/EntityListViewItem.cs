@@ -19,7 +19,7 @@ public class EntityListViewItem : ListViewItem
   /// <summary>
   /// Null when no record is bound; a bound item with null EntityItem throws.
   /// </summary>
-  public PELDEBEX.ServerCluster.Object.Entity Entity => this.ListViewBindItem != null ? this.ListViewBindItem.EntityItem.Entity : (PELDEBEX.ServerCluster.Object.Entity) null;
+  public PELDEBEX.ServerCluster.Object.Entity Entity => this.ListViewBindItem != null ? this.ListViewBindItem.EntityItem.Entity : null;
 
   public EntityListViewItem()
   {

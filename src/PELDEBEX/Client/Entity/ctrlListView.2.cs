@@ -909,7 +909,6 @@ namespace PELDEBEX.Client.Entity
 			// handler. It disappears only when its rectangle is invalidated.
 			if(itemOver != null && m_rectHighlighted != itemOver.Bounds)
 			{
-				Rectangle rectInvalidate = m_rectHighlighted;
 				if (m_rectHighlighted != Rectangle.Empty)
 					this.Invalidate(m_rectHighlighted);
 								
