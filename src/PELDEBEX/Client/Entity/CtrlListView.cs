@@ -164,7 +164,7 @@ public class CtrlListView : ListView
     /// <summary>
     ///     拖动时是否开始计算 Drag over 动作
     /// </summary>
-    private bool m_DragOverTargetAvailable;
+    private bool m_DragOverInScrollZone;
 
     /// <summary>
     ///     默认高亮颜色
@@ -1634,9 +1634,9 @@ public class CtrlListView : ListView
         {
             if (p.Y is >= 0 and <= 64)
             {
-                if (!m_DragOverTargetAvailable)
+                if (!m_DragOverInScrollZone)
                 {
-                    m_DragOverTargetAvailable = true;
+                    m_DragOverInScrollZone = true;
                     m_DragOverTimeStart = DateTime.UtcNow;
                 }
                 else
@@ -1668,9 +1668,9 @@ public class CtrlListView : ListView
             }
             else if (p.Y >= ClientSize.Height - 64 && p.Y <= ClientSize.Height)
             {
-                if (!m_DragOverTargetAvailable)
+                if (!m_DragOverInScrollZone)
                 {
-                    m_DragOverTargetAvailable = true;
+                    m_DragOverInScrollZone = true;
                     m_DragOverTimeStart = DateTime.UtcNow;
                 }
                 else
@@ -1701,12 +1701,12 @@ public class CtrlListView : ListView
             }
             else
             {
-                m_DragOverTargetAvailable = false;
+                m_DragOverInScrollZone = false;
             }
         }
         else
         {
-            m_DragOverTargetAvailable = false;
+            m_DragOverInScrollZone = false;
         }
 
         var param = item == null ? new ListViewParam() : new ListViewParam(item.ListViewBindItem.EntityItem);
